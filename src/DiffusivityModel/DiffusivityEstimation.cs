@@ -527,9 +527,9 @@ namespace DiffusivityModel {
 				Bi.CopyTo(p, 0);
 				model.ResetModel();
 				k = startInd;
-				while(k < Np) {
-					FittedData[k, 0] = x[k];
-					FittedData[k, 1] = model.ProcessControlOutput(x[k]);
+				while(k < startInd + Np) {
+					FittedData[k - startInd, 0] = x[k];
+					FittedData[k - startInd, 1] = model.ProcessControlOutput(x[k]);
 					k++;
 				}
     
@@ -987,11 +987,11 @@ namespace DiffusivityModel {
 
 				Bi.CopyTo(p, 0);
 				n = startInd;
-				while(n < Np) {
-					FittedData[n, 0] = x[n];
+				while(n < startInd + Np) {
+					FittedData[n - startInd, 0] = x[n];
 					// The fitted value is rebuilt as data minus residual, so it reflects the
 					// parameters the residuals in Tko were computed with.
-					FittedData[n, 1] = y[n] - Tko[n];
+					FittedData[n - startInd, 1] = y[n] - Tko[n];
 					n++;
 				}
 
@@ -1260,7 +1260,7 @@ namespace DiffusivityModel {
 
 						ovdeNeStoji = true;
 						for(i = 0; i < nparam; i++) {
-							if(Bi[i] <= p[i, 1] || Bi[i] >= p[i, 2]) ovdeNeStoji = false;
+							if(Bio[i] <= p[i, 1] || Bio[i] >= p[i, 2]) ovdeNeStoji = false;
 						}
 						prihvaceno = true;
 						if(ovdeNeStoji) {
@@ -1321,8 +1321,8 @@ namespace DiffusivityModel {
 				ParamMatrix pmHH = new ParamMatrix(nparam);
 				double CDouble = 0;
 				Tko = new double[x.Length];
-				// Restores the last accepted parameters before the final statistics. The inner
-				// loop may have left Bi at a rejected trial.
+				// Bi still holds the start values: it takes the last accepted parameters before
+				// the final statistics.
 				Bi.CopyFrom(Bit);
 
 				k = 0;
@@ -1387,9 +1387,9 @@ namespace DiffusivityModel {
 
 				Bi.CopyTo(p, 0);
 				n = startInd;
-				while(n < Np) {
-					FittedData[n, 0] = x[n];
-					FittedData[n, 1] = y[n] - Tko[n];
+				while(n < startInd + Np) {
+					FittedData[n - startInd, 0] = x[n];
+					FittedData[n - startInd, 1] = y[n] - Tko[n];
 					n++;
 				}
 
@@ -1651,7 +1651,7 @@ namespace DiffusivityModel {
 
 						pomocna = true;
 						for(i = 0; i < nparam; i++) {
-							if(Bi[i] <= p[i, 1] || Bi[i] >= p[i, 2]) pomocna = false;
+							if(Bio[i] <= p[i, 1] || Bio[i] >= p[i, 2]) pomocna = false;
 						}
 						prihvaceno = true;
 						if(pomocna) {
@@ -1782,9 +1782,9 @@ namespace DiffusivityModel {
 
 				Bi.CopyTo(p, 0);
 				n = startInd;
-				while(n < Np) {
-					FittedData[n, 0] = x[n];
-					FittedData[n, 1] = y[n] - Tko[n];
+				while(n < startInd + Np) {
+					FittedData[n - startInd, 0] = x[n];
+					FittedData[n - startInd, 1] = y[n] - Tko[n];
 					n++;
 				}
 

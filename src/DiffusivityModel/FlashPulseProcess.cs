@@ -408,7 +408,7 @@ namespace DiffusivityModel
 					tg = MathLib.ComputeTG(xp, yp);   // ms
 					A1 = 0.0;
 					A2 = 0.0;
-					TE = 1.0 * tg / 1000.0;       // s, Rise time
+					TE = 2.0 * tg / 1000.0;       // s, pulse length: twice the centroid of a rectangle
 					DETE = 0.0;
 					A3 = 0.0;
 					// A rectangular pulse of unit height and width TE has energy TE.
@@ -517,25 +517,26 @@ namespace DiffusivityModel
 				dAlpha = lsq * (buf2 - buf);
 				if (PC != PulseCorrection.None && !ModelParam[0].IsConstant)
 				{
-					// Pulse times are scaled into dimensionless time at both buf and buf2. The
+					// Pulse times are scaled into dimensionless time at both buf and buf2, and the
+					// exponential pulse's rates A1, A2 and A3 (1/s) are divided instead. The
 					// second set, passed with true, is stored as the alternate that the
 					// diffusivity derivative switches to.
-					PulseParamDimless[0] = A1 * buf;
-					PulseParamDimless[1] = A2 * buf;
+					PulseParamDimless[0] = PC == PulseCorrection.Exponential ? A1 / buf : A1 * buf;
+					PulseParamDimless[1] = PC == PulseCorrection.Exponential ? A2 / buf : A2 * buf;
 					PulseParamDimless[2] = TE * buf;
 					PulseParamDimless[3] = DETE;
-					PulseParamDimless[4] = A3 * buf;
+					PulseParamDimless[4] = PC == PulseCorrection.Exponential ? A3 / buf : A3 * buf;
 					PulseParamDimless[5] = Energy * buf;
 					UpdatePulseParameters(PulseParamDimless, false);
 					c2.UpdatePulseParameters(PulseParamDimless, false);
 					c3.UpdatePulseParameters(PulseParamDimless, false);
 					c4.UpdatePulseParameters(PulseParamDimless, false);
 					c5.UpdatePulseParameters(PulseParamDimless, false);
-					PulseParamDimless[0] = A1 * buf2;
-					PulseParamDimless[1] = A2 * buf2;
+					PulseParamDimless[0] = PC == PulseCorrection.Exponential ? A1 / buf2 : A1 * buf2;
+					PulseParamDimless[1] = PC == PulseCorrection.Exponential ? A2 / buf2 : A2 * buf2;
 					PulseParamDimless[2] = TE * buf2;
 					PulseParamDimless[3] = DETE;
-					PulseParamDimless[4] = A3 * buf2;
+					PulseParamDimless[4] = PC == PulseCorrection.Exponential ? A3 / buf2 : A3 * buf2;
 					PulseParamDimless[5] = Energy * buf2;
 					UpdatePulseParameters(PulseParamDimless, true);
 				}
@@ -620,7 +621,7 @@ namespace DiffusivityModel
 				if (p.Length >= NUP + 1)
 				{
 					DataQueue.Clear();
-					ri = ProcessControlOutput(t);
+					ri = ProcessControlOutput(t) - M * BLOffset;
 					ProcessMethods(t);
 					for (byte i = 0; i < NUP + 1; i++)
 						p[i] = DataQueue.Dequeue();
@@ -629,7 +630,7 @@ namespace DiffusivityModel
 
 		private void RiseDelWrapper(double t)
 		{
-			DataQueue.Enqueue(ri);
+			DataQueue.Enqueue(ri + M * BLOffset);
 		}
 
 		private void DerDiffDelWrapper(double t)
@@ -652,11 +653,11 @@ namespace DiffusivityModel
 		}
 
 		/// <summary>
-		/// The output is linear in M, so its derivative is the dimensionless rise itself.
+		/// The output is linear in M, so its derivative is the dimensionless rise plus the offset.
 		/// </summary>
 		private void DerMaxDelWrapper(double t)
 		{
-			DataQueue.Enqueue(RiseDimless(buf * (t - tShift)));
+			DataQueue.Enqueue(RiseDimless(buf * (t - tShift)) + BLOffset);
 		}
 
 		private void OffsetDelWrapper(double t)

@@ -56,8 +56,7 @@ namespace SyneRen
                         this.spThick = float.Parse(sstr[1]);
                         break;
                     case "#Half_time/ms":
-                        // Converts the half time from ms to s.
-                        this.spHt = float.Parse(sstr[1]) / 1000;
+                        this.spHt = float.Parse(sstr[1]);
                         break;
                     case "#Sample_temperature/\uFFFDC":
                         this.spTemp = float.Parse(sstr[1]);
@@ -605,7 +604,8 @@ namespace SyneRen
             p_pulse[1] = fitPulse.GetA;
             p_pulse[2] = fitPulse.GetB;
             p_pulse[3] = rDelay / 1000;
-            p_pulse[4] = fitPulse.GetC;
+            // The decay constant is per ms; the model takes it per switch-off time.
+            p_pulse[4] = fitPulse.GetC * rDelay;
 
             p_guess[0] = iRise;
             p_guess[1] = estD;
@@ -646,8 +646,7 @@ namespace SyneRen
 
             for (int i = 0; i < reader.t_Detector.Length; i++)
             {
-                 // Detector times are in seconds, although the column header says ms.
-                 sw.WriteLine(reader.t_Detector[i].ToString(cinfo) + "," + p.ProcessControlOutput(reader.t_Detector[i]).ToString(cinfo));
+                 sw.WriteLine((reader.t_Detector[i] * 1000).ToString(cinfo) + "," + p.ProcessControlOutput(reader.t_Detector[i]).ToString(cinfo));
             }
 
             sw.Close();

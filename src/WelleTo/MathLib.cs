@@ -12,6 +12,7 @@ namespace WelleTo
         private static Random RandomKey = new Random();
         private static bool randomswitch;
         private static double randomval;
+        public const double pio2 = System.Math.PI / 2.0;
 
         static MathLib()
         {
@@ -365,8 +366,8 @@ namespace WelleTo
         }
 
         /// <summary>
-        /// Builds a triangle approximating the pulse: the rise time is the time before the first
-        /// peak sample divided by 1000. Slopes are +/- max/rise time, and the area is rise time *
+        /// Builds a triangle approximating the pulse: the rise time is the time of the first peak
+        /// sample divided by 1000. Slopes are +/- max/rise time, and the area is rise time *
         /// max / 2.
         /// </summary>
         public static float[] ComputeTriangle(float[] pti, float[] ps)
@@ -380,7 +381,7 @@ namespace WelleTo
             while ((i < l) && (ps[i] < maxpulse)) i++;
             if (i == l) return null;
 
-            result[2] = pti[i - 1] / 1000;
+            result[2] = pti[i] / 1000;
             result[0] = maxpulse / result[2];
             result[1] = -result[0];
             result[3] = result[2] * maxpulse / 2;
