@@ -20,6 +20,7 @@ namespace WelleTo
             A[0, 0] = p[0, 0]; A[0, 1] = p[0, 1]; A[0, 2] = p[0, 2];
             A[1, 0] = p[1, 0]; A[1, 1] = p[1, 1]; A[1, 2] = p[1, 2];
             A[2, 0] = p[2, 0]; A[2, 1] = p[2, 1]; A[2, 2] = p[2, 2];
+            TS = 1.0;
         }
 
         public void SetParameters(double[,] p)
@@ -32,7 +33,7 @@ namespace WelleTo
         public void Set_TS(float tsw) { TS = tsw; }
         public double ControlOutput(double x)
         {
-            // TS rescales time; the parameterless constructor sets it to 1.
+            // TS rescales time; both constructors set it to 1.
             return A[0, 0] * (1.0 - Math.Exp(-A[1, 0] * x / TS)) * Math.Exp(-A[2, 0] * x / TS);
         }
         public void Sensitivities(double x, double[] SArray)
@@ -47,13 +48,13 @@ namespace WelleTo
         public double Derivative(double t)
         {
             // Time derivative of ControlOutput, scaled by 1/TS.
-            return A[0, 0] * Math.Exp(-A[2, 0] * t / TS) / TS * (Math.Exp(-A[1, 0] * t / TS) * (A[2, 0] + A[1, 0]) + A[2, 0]);
+            return A[0, 0] * Math.Exp(-A[2, 0] * t / TS) / TS * (Math.Exp(-A[1, 0] * t / TS) * (A[2, 0] + A[1, 0]) - A[2, 0]);
         }
         public double Integral(double t1, double t2)
         {
             // integral from t1 to t2
-            return -(A[0, 0] / A[2, 0]) * (Math.Exp(-A[2, 0] * t2) - Math.Exp(-A[2, 0] * t1)) +
-                   (A[0, 0] / (A[1, 0] + A[2, 0])) * (Math.Exp(-(A[1, 0] + A[2, 0]) * t2) - Math.Exp(-(A[1, 0] + A[2, 0]) * t1));
+            return -(A[0, 0] * TS / A[2, 0]) * (Math.Exp(-A[2, 0] * t2 / TS) - Math.Exp(-A[2, 0] * t1 / TS)) +
+                   (A[0, 0] * TS / (A[1, 0] + A[2, 0])) * (Math.Exp(-(A[1, 0] + A[2, 0]) * t2 / TS) - Math.Exp(-(A[1, 0] + A[2, 0]) * t1 / TS));
         }
     } // DoubleExponential
 
@@ -97,7 +98,7 @@ namespace WelleTo
         public double Integral(double t1, double t2)
         {
             // integral from t1 to t2
-            return -(A[0, 0] / A[0, 0]) * (Math.Exp(-A[0, 0] * t2) - Math.Exp(-A[0, 0] * t1));
+            return -(M / A[0, 0]) * (Math.Exp(-A[0, 0] * (t2 - TS)) - Math.Exp(-A[0, 0] * (t1 - TS)));
         }
     } // ExponentialDecay2
 
