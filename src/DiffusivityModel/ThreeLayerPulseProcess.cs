@@ -436,7 +436,7 @@ namespace DiffusivityModel
                 }
                 // The check runs on the original diffusivity-scale values, before they are scaled
                 // to conductivities below.
-                if ((ModelParam[0].Val < 0) || (ModelParam[1].Val <= 0) || (ModelParam[2].Val < 0) || (ModelParam[3].Val <= 0) || (ModelParam[4].Val <= 0)) return;
+                if ((ModelParam[0].Val < 0) || (ModelParam[1].Val <= 0) || (ModelParam[2].Val <= 0) || (ModelParam[3].Val <= 0) || (ModelParam[4].Val <= 0)) return;
                 if (NUP == 0)
                 {
                     SetupProcessOK = true;
