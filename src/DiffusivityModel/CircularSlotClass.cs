@@ -151,6 +151,7 @@ namespace DiffusivityModel
             c.Isotropic = Isotropic;
             c.posX_ = posX_;
             c.posR_ = posR_;
+            c.InwardFlow = InwardFlow;
 
             c.SampleConfigOK = SampleConfigOK;
         }
@@ -518,8 +519,8 @@ namespace DiffusivityModel
                 if (noaxiallosses) sum += AdaptiveSum(FuncNumRad_1, t);
                 if (noradiallosses) sum += (RA * RA - RB * RB) * AdaptiveSum(FuncNumAx_1, t) / (R * R);
                 if (noaxiallosses && noradiallosses) sum += pulse_duration * (RA * RA - RB * RB) / (R * R);
-                // Both branches divide by the pulse length used so far, giving the average-power
-                // response; the sqrt ratio rescales for anisotropy.
+                // Both branches divide by the pulse length, giving the response to a pulse of unit
+                // energy; the sqrt ratio rescales for anisotropy.
                 sum *= Math.Sqrt(diff_Thickness / diff_InPlane) / pulse_duration;
             }
             else
@@ -528,7 +529,7 @@ namespace DiffusivityModel
                 if (noaxiallosses) sum += AdaptiveSum(FuncNumRad_2, t);
                 if (noradiallosses) sum += (RA * RA - RB * RB) * AdaptiveSum(FuncNumAx_2, t) / (R * R);
                 if (noaxiallosses && noradiallosses) sum += t * (RA * RA - RB * RB) / (R * R);
-                sum *= Math.Sqrt(diff_Thickness / diff_InPlane) / t;
+                sum *= Math.Sqrt(diff_Thickness / diff_InPlane) / pulse_duration;
             }
 
             return sum;

@@ -177,10 +177,11 @@ namespace DiffusivityModel
 
                 case PulseCorrection.Numerical:
                     double tg = MathLib.ComputeTG(xp, yp, false);            // Gauge excitation duration in ms
-                    // ComputeTG returns milliseconds; the models take seconds.
-                    SetPulseCorrection(PulseCorrection.Numerical, 1.0 * (tg / 1000.0));
-                    c2.SetPulseCorrection(PulseCorrection.Numerical, 1.0 * (tg / 1000.0));
-                    c3.SetPulseCorrection(PulseCorrection.Numerical, 1.0 * (tg / 1000.0));
+                    // ComputeTG returns the centroid in milliseconds, half the length of a square
+                    // pulse; the models take the length in seconds.
+                    SetPulseCorrection(PulseCorrection.Numerical, 2.0 * (tg / 1000.0));
+                    c2.SetPulseCorrection(PulseCorrection.Numerical, 2.0 * (tg / 1000.0));
+                    c3.SetPulseCorrection(PulseCorrection.Numerical, 2.0 * (tg / 1000.0));
                     break;
 
                 default:
@@ -208,12 +209,12 @@ namespace DiffusivityModel
             if (Isotropic)
             {
                 // Side loss is scaled by R/thickness so one fitted constant serves all faces.
-                InitModel(Diff, Diff, FL * Loss, BL * Loss, SL * Loss * R_L);
+                InitModel(Diff, Diff, FL * Loss, BL * Loss, SL * Loss * R_L_);
 
                 if (!ModelParam[0].IsConstant)
                 {
                     ddiff = dfactor * Diff;
-                    c2.InitModel(Diff + ddiff, Diff + ddiff, FL * Loss, BL * Loss, SL * Loss * R_L);
+                    c2.InitModel(Diff + ddiff, Diff + ddiff, FL * Loss, BL * Loss, SL * Loss * R_L_);
                 }
 
                 if (!ModelParam[1].IsConstant)
@@ -221,23 +222,23 @@ namespace DiffusivityModel
                     dlossconstant = dfactor * Loss;
                     // A zero loss gives dlossconstant = 0 and a division by zero in
                     // DerLossDelWrapper.
-                    c3.InitModel(Diff, Diff, FL * (Loss + dlossconstant), BL * (Loss + dlossconstant), SL * (Loss + dlossconstant) * R_L);
+                    c3.InitModel(Diff, Diff, FL * (Loss + dlossconstant), BL * (Loss + dlossconstant), SL * (Loss + dlossconstant) * R_L_);
                 }
             }
             else
             {
-                InitModel(DiffAx, Diff, FL * Loss, BL * Loss, SL * Loss * R_L);
+                InitModel(DiffAx, Diff, FL * Loss, BL * Loss, SL * Loss * R_L_);
 
                 if (!ModelParam[0].IsConstant)
                 {
                     ddiff = dfactor * Diff;
-                    c2.InitModel(DiffAx, Diff + ddiff, FL * Loss, BL * Loss, SL * Loss * R_L);
+                    c2.InitModel(DiffAx, Diff + ddiff, FL * Loss, BL * Loss, SL * Loss * R_L_);
                 }
 
                 if (!ModelParam[1].IsConstant)
                 {
                     dlossconstant = dfactor * Loss;
-                    c3.InitModel(DiffAx, Diff, FL * (Loss + dlossconstant), BL * (Loss + dlossconstant), SL * (Loss + dlossconstant) * R_L);
+                    c3.InitModel(DiffAx, Diff, FL * (Loss + dlossconstant), BL * (Loss + dlossconstant), SL * (Loss + dlossconstant) * R_L_);
                 }
             }
 

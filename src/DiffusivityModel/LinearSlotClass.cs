@@ -4,7 +4,7 @@ namespace DiffusivityModel
 {
     /// <summary>
     /// Slot heat-spreading model: a Gaussian line-source sum with image sources at multiples of the
-    /// half-width, damped by exp(-loss*t)/sqrt(t).
+    /// half-width, damped by exp(-t/loss)/sqrt(t).
     /// </summary>
     public class LinearSlotClass
     {
@@ -32,7 +32,7 @@ namespace DiffusivityModel
             }
             else
             {
-                width = wid;
+                width = wid / 2;
                 depth = deep;
                 thickness = thick;
                 slot_offset = so;
@@ -78,7 +78,7 @@ namespace DiffusivityModel
                 s2 = (2 * i) * width + detect_position + slot_offset;
                 output += Math.Exp(-s1 * s1 / (4 * diff_InPlane * t)) + Math.Exp(-s2 * s2 / (4 * diff_InPlane * t));
             }
-            return (output * Math.Exp(-t * loss_constant) / Math.Sqrt(t));
+            return (output * Math.Exp(-t / loss_constant) / Math.Sqrt(t));
         }
         public double DerDiff(double t)
         {
@@ -90,7 +90,6 @@ namespace DiffusivityModel
                 s2 = (2 * i) * width + detect_position + slot_offset;
                 output += s1 * s1 * Math.Exp(-s1 * s1 / (4 * diff_InPlane * t)) + s2 * s2 * Math.Exp(-s2 * s2 / (4 * diff_InPlane * t));
             }
-            // Here the damping is exp(-t/loss_constant), while Eval uses exp(-t*loss_constant).
             return (output * Math.Exp(-t / loss_constant) / (Math.Sqrt(t) * 4 * diff_InPlane * diff_InPlane * t));
         }
         public double DerLoss(double t)

@@ -137,6 +137,7 @@ namespace DiffusivityModel
 
                 Lx = p[0] / 2.0;   // We assume sample dimentions are symmetrically oriented respect (0,0) 
                 Lz = p[1];
+                posZ = Lz;
                 diff_Thickness = p[2];
                 diff_InPlane = p[3];
                 H0 = p[4];

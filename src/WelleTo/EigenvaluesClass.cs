@@ -56,9 +56,10 @@ namespace WelleTo
             else if (it <= 1)
             {
                 x1 = hm; x2 = pipointfive;
-                // Brackets are shrunk by pi/1000 at each end to avoid the tan poles at odd
-                // multiples of pi/2.
-                ar[i] = MathLib.FindRoot(delegateEigenAxial, delegateDerEigenAxial, x1 + tiny, x2 - tiny);
+                // Bracket ends next to the tan poles at odd multiples of pi/2 are shrunk by
+                // pi/1000. The first bracket's lower end, sqrt(H0*HL), is no pole: it only moves
+                // off x = 0, where the function vanishes when one Biot number is zero.
+                ar[i] = MathLib.FindRoot(delegateEigenAxial, delegateDerEigenAxial, x1 + float.Epsilon, x2 - tiny);
                 i++;
                 while (i < n)
                 {
