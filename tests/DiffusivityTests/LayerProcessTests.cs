@@ -28,6 +28,13 @@ namespace DiffusivityTests
                 Assert.Equal(Series.Rear(t, D, L, 0), eval(t), 3e-4);
         }
 
+        static void Fit(INLSProcessable p)
+        {
+            DiffusivityEstimation e = new DiffusivityEstimation();
+            e.LSEstimation(T, Y, 1, 200, 1, 0.0005f, p);
+            Assert.True(e.EstimationOK);
+        }
+
         [Fact]
         public void TwoLayerModelAndFitMatchTheSlab()
         {
@@ -40,9 +47,7 @@ namespace DiffusivityTests
             ParameterInfo[] s = Start(1);
             s[2].Val = 0;
             p.ConfigProcess(0, s);
-            DiffusivityEstimation e = new DiffusivityEstimation();
-            e.LSEstimation(T, Y, 1, 200, 1, 0.0005f, p);
-            Assert.True(e.EstimationOK);
+            Fit(p);
             Assert.Equal(D, p.GetDiffusivityLayer1[0], D * 0.01);
         }
 
@@ -55,11 +60,8 @@ namespace DiffusivityTests
 
             ThreeLayerPulseProcess p = new ThreeLayerPulseProcess();
             p.ConfigSampleBasic(L / 3, RC, 0, L / 3, RC, 0, L / 3, RC);
-            ParameterInfo[] s = Start(1);
-            p.ConfigProcess(0, s);
-            DiffusivityEstimation e = new DiffusivityEstimation();
-            e.LSEstimation(T, Y, 1, 200, 1, 0.0005f, p);
-            Assert.True(e.EstimationOK);
+            p.ConfigProcess(0, Start(1));
+            Fit(p);
             Assert.Equal(D, p.GetDiffusivityLayer1[0], D * 0.01);
         }
 

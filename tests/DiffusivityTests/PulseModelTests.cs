@@ -14,14 +14,6 @@ namespace DiffusivityTests
             return t < 0 ? 0 : t <= T ? (1 - Math.Exp(-a * t)) * Math.Exp(-b * t) : (1 - Math.Exp(-a * T)) * Math.Exp(-b * T) * Math.Exp(-c * (t - T));
         }
 
-        static double Simpson(Func<double, double> f, double t1, double t2)
-        {
-            int n = 2000;
-            double h = (t2 - t1) / n, s = f(t1) + f(t2);
-            for (int i = 1; i < n; i++) s += (i % 2 == 1 ? 4 : 2) * f(t1 + i * h);
-            return s * h / 3;
-        }
-
         [Fact]
         public void FitPulseRecoversRatesDurationAndEnergy()
         {
@@ -32,7 +24,7 @@ namespace DiffusivityTests
             p.FitPulse(x, y);
             Assert.True(p.FitOK);
             double[] q = p.Parameters();
-            double energy = Simpson(Pulse, 0, T) + Simpson(Pulse, T, 4.99);
+            double energy = Series.Simpson(Pulse, 0, T) + Series.Simpson(Pulse, T, 4.99);
             Assert.Equal(a * 1000, q[0], a * 10);
             Assert.Equal(b * 1000, q[1], b * 10);
             Assert.Equal(T / 1000, q[2], T / 100000);
@@ -59,11 +51,11 @@ namespace DiffusivityTests
             d.Set_TS(8);
             foreach (double t in new[] { 0.05, 2, 7 })
                 Assert.Equal((d.ControlOutput(t + 1e-6) - d.ControlOutput(t - 1e-6)) / 2e-6, d.Derivative(t), 5);
-            Assert.Equal(Simpson(d.ControlOutput, 1, 8), d.Integral(1, 8), 6);
+            Assert.Equal(Series.Simpson(d.ControlOutput, 1, 8), d.Integral(1, 8), 6);
 
             ExponentialDecay2 f = new ExponentialDecay2(new double[,] { { 1.25, 0, 10 } });
             f.Set_TS_M(8, 0.6);
-            Assert.Equal(Simpson(f.ControlOutput, 8, 10), f.Integral(8, 10), 6);
+            Assert.Equal(Series.Simpson(f.ControlOutput, 8, 10), f.Integral(8, 10), 6);
         }
     }
 }

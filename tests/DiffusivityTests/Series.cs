@@ -43,6 +43,15 @@ namespace DiffusivityTests
             return s;
         }
 
+        /// <summary>Simpson's rule with 2000 intervals.</summary>
+        public static double Simpson(Func<double, double> f, double t1, double t2)
+        {
+            int n = 2000;
+            double h = (t2 - t1) / n, s = f(t1) + f(t2);
+            for (int i = 1; i < n; i++) s += (i % 2 == 1 ? 4 : 2) * f(t1 + i * h);
+            return s * h / 3;
+        }
+
         /// <summary>Rear-face rise for the pulse p(τ) (τ in s, zero outside [0, tp]), normalised by its area.</summary>
         public static double Rear(double t, double diff, double L, double h, Func<double, double> p, double tp)
         {

@@ -88,12 +88,7 @@ namespace DiffusivityTests
             double s = 0;
             for (int k = -3; k <= 3; k++)
                 foreach (double c in new[] { xd + 2 * k * Lx, -xd + 2 * k * Lx })
-                {
-                    int n = 200;
-                    double h = w / n, a = c - w / 2;
-                    for (int i = 0; i <= n; i++)
-                        s += (i == 0 || i == n ? 1 : i % 2 == 1 ? 4 : 2) * h / 3 * Math.Exp(-Math.Pow(a + i * h, 2) / (4 * D * t)) / Math.Sqrt(4 * Math.PI * D * t);
-                }
+                    s += Series.Simpson(x => Math.Exp(-x * x / (4 * D * t)) / Math.Sqrt(4 * Math.PI * D * t), c - w / 2, c + w / 2);
             return s;
         }
 
