@@ -399,30 +399,28 @@ namespace DiffusivityModel
                 byte k,k_aux;
                 bool b;
                 double S, S1, S2, S3, w1, w2, w3;
-                // The start value comes from a lumped mean-time estimate built from the layer heat
-                // capacities S = rc*L. For example, S1=S2=S3=1 and h=1 give S=6*3/7, about 2.57,
-                // so alpha1 = L1^2/2.57.
+                // The start value inverts the mean-time relation built from the layer heat
+                // capacities S = rc*L and w = L^2/alpha: 6*h*(S1+S2+S3) = w1*(S1+3*S2+3*S3)
+                // + w2*(3*S1+S2+3*S3+6*S1*S3/S2) + w3*(3*S1+3*S2+S3) + 6*(R1*S1*(S2+S3)+R2*S3*(S1+S2)).
                 if (!p[1].IsConstant && p[2].IsConstant && p[3].IsConstant && h > 0)
                 {
                     S1 = rc1 * L1;S2 = rc2 * L2;S3 = rc3 * L3;
                     w2 = L2 * L2 / p[2].Val;w3 = L3 * L3 / p[3].Val;
-                    S = 6f * h * (S1 + S2 + S3) / (S1 + 3 * S2 + 3 * S3);
+                    S = (6f * h * (S1 + S2 + S3) - w2 * (3 * S1 + S2 + 3 * S3 + 6 * S1 * S3 / S2) - w3 * (3 * S1 + 3 * S2 + S3) - 6 * (R1 * S1 * (S2 + S3) + R2 * S3 * (S1 + S2))) / (S1 + 3 * S2 + 3 * S3);
                     p[1].Val = (float)(L1 * L1 / S);
                 }
                 if (p[1].IsConstant && !p[2].IsConstant && p[3].IsConstant && h > 0)
                 {
                     S1 = rc1 * L1;S2 = rc2 * L2;S3 = rc3 * L3;
                     w1 = L1 * L1 / p[1].Val;w3 = L3 * L3 / p[3].Val;
-                    // The 6*S1*S3/S2 term enters only when the middle layer is the unknown one,
-                    // which makes S2 zero a division hazard here.
-                    S = 6f * h * (S1 + S2 + S3) / (3 * S1 + S2 + 3 * S3 + 6 * S1 * S3 / S2);
+                    S = (6f * h * (S1 + S2 + S3) - w1 * (S1 + 3 * S2 + 3 * S3) - w3 * (3 * S1 + 3 * S2 + S3) - 6 * (R1 * S1 * (S2 + S3) + R2 * S3 * (S1 + S2))) / (3 * S1 + S2 + 3 * S3 + 6 * S1 * S3 / S2);
                     p[2].Val = (float)(L2 * L2 / S);
                 }
                 if (p[1].IsConstant && p[2].IsConstant && !p[3].IsConstant && h > 0)
                 {
                     S1 = rc1 * L1;S2 = rc2 * L2;S3 = rc3 * L3;
                     w1 = L1 * L1 / p[1].Val;w2 = L2 * L2 / p[2].Val;
-                    S = 6f * h * (S1 + S2 + S3) / (3 * S1 + 3 * S2 + S3);
+                    S = (6f * h * (S1 + S2 + S3) - w1 * (S1 + 3 * S2 + 3 * S3) - w2 * (3 * S1 + S2 + 3 * S3 + 6 * S1 * S3 / S2) - 6 * (R1 * S1 * (S2 + S3) + R2 * S3 * (S1 + S2))) / (3 * S1 + 3 * S2 + S3);
                     p[3].Val = (float)(L3 * L3 / S);
                 }
                 

@@ -431,7 +431,7 @@ namespace DiffusivityModel
 				double num5 = rc1 * L1;
 				double num6 = rc2 * L2;
 				double num7 = L2 * L2 / p[3].Val;
-				double num8 = a2 * 6f * (num5 + num6) / (num5 + 3.0 * num6);
+				double num8 = ((a2 * 6f * (num5 + num6)) - num7 * (3.0 * num5 + num6) - 6.0 * p[2].Val * num5 * num6) / (num5 + 3.0 * num6);
 				p[1].Val = L1 * L1 / num8;
 			}
 			if (!p[3].IsConstant && p[1].IsConstant && p[2].IsConstant && a2 > 0f)
@@ -439,7 +439,7 @@ namespace DiffusivityModel
 				double num9 = rc1 * L1;
 				double num10 = rc2 * L2;
 				double num11 = L1 * L1 / p[1].Val;
-				double num12 = a2 * 6f * (num9 + num10) / (3.0 * num9 + num10);
+				double num12 = ((a2 * 6f * (num9 + num10)) - num11 * (num9 + 3.0 * num10) - 6.0 * p[2].Val * num9 * num10) / (3.0 * num9 + num10);
 				p[3].Val = L2 * L2 / num12;
 			}
 			// NUP counts the parameters that are not constant.

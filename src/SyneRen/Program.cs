@@ -571,9 +571,7 @@ namespace SyneRen
             HalfTimeI = WelleTo.MathLib.FindHalfTimeMaxData2(reader.t_Pulse, reader.y_Pulse, reader.t_Detector, reader.y_Detector, 1000, 100);
             double iRise = HalfTimeI[1];
 
-            // Parker's half-time relation D = 0.1388·L²/t½ is the standard form; this line uses
-            // 0.1398, with thickness in mm and half time in s.
-            double estD = 0.1398 * sp_thick * sp_thick / HalfTimeI[0];
+            double estD = 0.1388 * sp_thick * sp_thick / HalfTimeI[0];
 
             double estL = 0.1;
 

@@ -49,6 +49,10 @@ namespace DiffusivityTests
             p.ConfigProcess(0, s);
             Fit(p);
             Assert.Equal(D, p.GetDiffusivityLayer1[0], D * 0.01);
+
+            // The slab's mean time L²/(6D) as a2 gives the start value D.
+            p.ConfigProcess(0, s, (float)(L * L / (6 * D)));
+            Assert.Equal(D, s[1].Val, D * 1e-3);
         }
 
         [Fact]
@@ -63,6 +67,10 @@ namespace DiffusivityTests
             p.ConfigProcess(0, Start(1));
             Fit(p);
             Assert.Equal(D, p.GetDiffusivityLayer1[0], D * 0.01);
+
+            ParameterInfo[] s = Start(1);
+            p.ConfigProcess(0, s, (float)(L * L / (6 * D)));
+            Assert.Equal(D, s[1].Val, D * 1e-3);
         }
 
         [Fact]
