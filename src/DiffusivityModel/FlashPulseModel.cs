@@ -644,15 +644,14 @@ namespace DiffusivityModel
             double buf1, buf2, buf3;
 
    
-            // The radial aspect ratio and lsq are rescaled from the stored buf_ values by
-            // 1/sqrt(orthoratio). Example: orthoratio = 16 gives inv_s = 2, so R becomes buf_R /
-            // 4. buf_ values are set only by the in-plane Config.
+            // The radial aspect ratio is rescaled from the stored buf_R by 1/sqrt(orthoratio),
+            // the in-plane to through-thickness diffusivity ratio. Example: orthoratio = 16 gives
+            // inv_s = 2, so R becomes buf_R / 4. buf_ values are set only by the in-plane Config.
             if (orthoratio != 1)
             {
               
                 double inv_s = Math.Pow(orthoratio, 0.25);
                 R = buf_R / inv_s / inv_s;
-                lsq = buf_lsq / inv_s / inv_s;
             }
 
             // Losses must be configured before pF is assigned, because ComputeCoeffPenetration

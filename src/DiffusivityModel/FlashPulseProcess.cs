@@ -163,10 +163,9 @@ namespace DiffusivityModel
 				double[] dif = new double[2];
 				if (SetupProcessOK)
 				{
-					// In-plane diffusivity is diffusivity times the square root of the ratio;
-					// relative errors add, and the square root halves the ratio's share.
-					dif[0] = ModelParam[0].Val * Math.Sqrt(ModelParam[6].Val);
-					dif[1] = dif[0] * (StdDev[0] / ModelParam[0].Val + 0.5 * StdDev[6] / ModelParam[6].Val);
+					// In-plane diffusivity is diffusivity times the ratio; relative errors add.
+					dif[0] = ModelParam[0].Val * ModelParam[6].Val;
+					dif[1] = dif[0] * (StdDev[0] / ModelParam[0].Val + StdDev[6] / ModelParam[6].Val);
 				}
 				else
 				{

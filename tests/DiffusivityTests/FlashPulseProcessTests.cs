@@ -55,6 +55,36 @@ namespace DiffusivityTests
             Assert.Equal(Biot, m.GetBiot[0], 0.005);
         }
 
+        [Fact]
+        public void InPlaneFitOfAnOrthotropicDiscWithTheRatioHeld()
+        {
+            // Dr = 4·Dz on diameter d is the isotropic disc of diameter d/2 (same thickness and fractions).
+            float[] t = Enumerable.Range(-20, 621).Select(i => i * 0.00025f).ToArray();
+            FlashPulseProcess iso = new FlashPulseProcess(10);
+            iso.ConfigSampleOffset(0.0127 / 2, L, 0.0992, 0.4724, 0.6299);
+            ParameterInfo[] p = Start();
+            p[0] = new ParameterInfo { IsConstant = true, Val = D };
+            p[1] = new ParameterInfo { IsConstant = true, Val = Biot };
+            p[3].IsConstant = true;
+            iso.ConfigProcess(HeatLosses.Front | HeatLosses.Back, p);
+            iso.ResetModel();
+            float[] v = t.Select(x => (float)iso.ProcessControlOutput(x)).ToArray();
+            float max = v.Max();
+            v = v.Select(x => x / max).ToArray();
+
+            FlashPulseProcess m = new FlashPulseProcess(10);
+            m.ConfigSampleOffset(0.0127, L, 0.0992, 0.4724, 0.6299);
+            p = Start();
+            p[3].Val = 1 / max; // the gain that the normalised data need
+            p[6].Val = 4;
+            m.ConfigProcess(HeatLosses.Front | HeatLosses.Back, p);
+            DiffusivityEstimation est = new DiffusivityEstimation();
+            est.LSEstimation(t, v, 20, (uint)(t.Length - 1), 1, 0.001f, m);
+            Assert.True(est.EstimationOK);
+            Assert.Equal(D, m.GetDiffusivity[0], D * 0.01);
+            Assert.Equal(4 * D, m.GetDiffusivityIP[0], D * 0.04);
+        }
+
         // Pulse samples in ms with a pre-pulse baseline; f gives the pulse at t ms.
         static void Pulse(Func<double, double> f, out float[] xp, out float[] yp)
         {
