@@ -112,6 +112,9 @@ namespace DiffusivityModel
             g0 = ir;
             gL = ra;
 
+            buf_R = R;
+            buf_lsq = lsq;
+
             InPlane = false;
 
         }
@@ -646,7 +649,7 @@ namespace DiffusivityModel
    
             // The radial aspect ratio is rescaled from the stored buf_R by 1/sqrt(orthoratio),
             // the in-plane to through-thickness diffusivity ratio. Example: orthoratio = 16 gives
-            // inv_s = 2, so R becomes buf_R / 4. buf_ values are set only by the in-plane Config.
+            // inv_s = 2, so R becomes buf_R / 4. buf_ values are set by Config.
             if (orthoratio != 1)
             {
               

@@ -85,6 +85,31 @@ namespace DiffusivityTests
             Assert.Equal(4 * D, m.GetDiffusivityIP[0], D * 0.04);
         }
 
+        [Fact]
+        public void OrthotropicRatioWithTheFourArgumentConfigs()
+        {
+            // Dr = 4·Dz on diameter d gives the curve of the isotropic disc of diameter d/2.
+            foreach (Action<FlashPulseProcess, double> config in new Action<FlashPulseProcess, double>[] {
+                (m, dia) => m.ConfigSampleAvg(dia, L, 0.25, 0.5), (m, dia) => m.ConfigSampleOffset(dia, L, 0.0992, 0.4724) })
+            {
+                FlashPulseProcess[] m = new FlashPulseProcess[2];
+                for (int k = 0; k < 2; k++)
+                {
+                    m[k] = new FlashPulseProcess(10);
+                    config(m[k], k == 0 ? 0.0127 : 0.0127 / 2);
+                    ParameterInfo[] p = Start();
+                    p[0] = new ParameterInfo { IsConstant = true, Val = D };
+                    p[1] = new ParameterInfo { IsConstant = true, Val = Biot };
+                    p[3].IsConstant = true;
+                    p[6].Val = k == 0 ? 4 : 1;
+                    m[k].ConfigProcess(HeatLosses.Front | HeatLosses.Back, p);
+                    m[k].ResetModel();
+                }
+                foreach (double t in new[] { 0.02, 0.05, 0.1, 0.3 })
+                    Assert.Equal(m[1].ProcessControlOutput(t), m[0].ProcessControlOutput(t), 1e-6);
+            }
+        }
+
         // Pulse samples in ms with a pre-pulse baseline; f gives the pulse at t ms.
         static void Pulse(Func<double, double> f, out float[] xp, out float[] yp)
         {
