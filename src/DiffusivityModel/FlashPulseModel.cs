@@ -24,7 +24,6 @@ namespace DiffusivityModel
 
 
         protected double buf_R;
-        protected double buf_lsq;
 
         protected double maxDimless, maxDimless2, maxDimless3;
 
@@ -113,7 +112,6 @@ namespace DiffusivityModel
             gL = ra;
 
             buf_R = R;
-            buf_lsq = lsq;
 
             InPlane = false;
 
@@ -131,7 +129,6 @@ namespace DiffusivityModel
             gLO = ra2;
 
             buf_R = R;
-            buf_lsq = lsq;
 
             InPlane = true;
 
@@ -149,8 +146,6 @@ namespace DiffusivityModel
             c.gLI = gLI;
 
             c.buf_R = buf_R;
-            // This copies lsq, not buf_lsq, into the target's buf_lsq.
-            c.buf_lsq = lsq;
 
             c.pF = pF;
 

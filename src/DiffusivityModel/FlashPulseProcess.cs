@@ -510,7 +510,7 @@ namespace DiffusivityModel
 				bBL = ModelParam[1].Val;
 				// buf converts seconds into dimensionless time, alpha/L². buf2 is 5% larger, and
 				// dAlpha is the matching diffusivity step. For alpha = 1e-6, dAlpha = 5e-8.
-				buf = ModelParam[6].IsConstant ? 1.0 / lsq : 1.0 / buf_lsq;
+				buf = 1.0 / lsq;
 				buf = buf * ModelParam[0].Val;
 				buf2 = buf * (1.0 + dBufFactor);
 				dAlpha = lsq * (buf2 - buf);
