@@ -50,19 +50,19 @@ namespace SyneRen
                 switch(sstr[0])
                 {
                     case "#Diameter/mm":
-                        this.spDiam = float.Parse(sstr[1]);
+                        this.spDiam = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "#Thickness_T/mm":
-                        this.spThick = float.Parse(sstr[1]);
+                        this.spThick = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "#Half_time/ms":
-                        this.spHt = float.Parse(sstr[1]);
+                        this.spHt = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "#Sample_temperature/\uFFFDC":
-                        this.spTemp = float.Parse(sstr[1]);
+                        this.spTemp = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
                         break;
                     case "#Delay":
-                        delay = float.Parse(sstr[1]);
+                        delay = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -101,7 +101,7 @@ namespace SyneRen
                 switch (sstr[0])
                 {
                     case "#Delay":
-                        delay = float.Parse(sstr[1]);
+                        delay = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
                         break;
                 }
             }
@@ -121,8 +121,8 @@ namespace SyneRen
             {
                 sstr = lines[i + shift].Split(ch, System.StringSplitOptions.RemoveEmptyEntries);
                 // Delay is subtracted before scaling, so it is in the file's own time unit.
-                x[i] = (float.Parse(sstr[0]) - delay) / fac;
-                y[i] = float.Parse(sstr[1]);
+                x[i] = (float.Parse(sstr[0], System.Globalization.CultureInfo.InvariantCulture) - delay) / fac;
+                y[i] = float.Parse(sstr[1], System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 

@@ -11,14 +11,21 @@ namespace DiffusivityTests
     public class SyneRenTests
     {
         // The shipped samples: a 2 mm slab of diffusivity 5 mm²/s, half time 111.2 ms in the header.
+        // The files have decimal points; the run takes place where the culture writes a decimal comma.
         [Fact]
         public void MainWritesTheSamplesDiffusivityHalfTimeAndResponseFitInMs()
         {
             string pulse = Path.Combine(AppContext.BaseDirectory, "samples", "PulseData.csv");
             string detector = Path.Combine(AppContext.BaseDirectory, "samples", "DetectorData.csv");
             string result = Path.Combine(Path.GetTempPath(), "SyneRenTests_" + Guid.NewGuid() + ".csv");
-            Assembly.Load("SyneRen").EntryPoint.Invoke(null,
-                new object[] { new[] { "0", "0", "1", "1", pulse, detector, result } });
+            CultureInfo before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assembly.Load("SyneRen").EntryPoint.Invoke(null,
+                    new object[] { new[] { "0", "0", "1", "1", pulse, detector, result } });
+            }
+            finally { CultureInfo.CurrentCulture = before; }
             string[] lines = File.ReadAllLines(result);
             File.Delete(result);
 
