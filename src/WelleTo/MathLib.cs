@@ -541,11 +541,12 @@ namespace WelleTo
                 {
                     lambda = System.Math.Min(lambda * td, 1e7);
                     jupdate = false;
+                    err++;
                     continue;
                 }
 
                 // The trial parameters go into pa before evaluation because the model reads them
-                // from there; a rejected trial leaves them in pa.
+                // from there; a rejected trial leaves them in pa until the loop ends.
                 for (k = 0; k < nPar; k++) pa[k, 0] = apv[k];
                 model.Reset();
                 double parErr = 0;
@@ -598,7 +599,7 @@ namespace WelleTo
                 cond4 = iter > 100;
 
             } while (!(cond1 | cond2 | cond3 | cond4) && (err <= 200));
-
+            for (k = 0; k < nPar; k++) pa[k, 0] = npa[k];
 
             if ((cond1 | cond2 | cond3) && (!cond4) && (err <= 200)) return (true);
             return (false);
@@ -655,7 +656,7 @@ namespace WelleTo
 
             uint npts;
             npts = (uint)(len);
-            n = npts / ns;
+            n = System.Math.Max(npts / ns, 1);
             // The bin width n is forced odd so each bin has a central sample to take its time
             // from.
             if (n % 2 == 0) n--;
@@ -756,7 +757,7 @@ namespace WelleTo
 
             uint npts;
             npts = (uint)(len - bf);
-            n = npts / ns;
+            n = System.Math.Max(npts / ns, 1);
             if (n % 2 == 0) n--;
             ns = npts / n;
             xe = new float[ns];
@@ -804,7 +805,7 @@ namespace WelleTo
 
 
             // With no crossing found, twice the pulse end time is used as a substitute.
-            if (k == l) w = 2 * xe[l];
+            if ((k == l) && (ye[k] > v / 2)) w = 2 * xe[l];
             else if (ye[k] == v / 2) w = xe[k];
             else
             {
@@ -892,7 +893,7 @@ namespace WelleTo
 
             uint npts;
             npts = (uint)(len - bf);
-            n = npts / ns;
+            n = System.Math.Max(npts / ns, 1);
             if (n % 2 == 0) n--;
             ns = npts / n;
             xe = new float[ns];

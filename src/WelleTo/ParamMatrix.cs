@@ -195,10 +195,8 @@ namespace WelleTo {
         /// Returns copy of the diagonal as an array
         /// </summary>
         public double[] GetDiagonal() {
-            // On a non-square matrix dim[0] is used as the length, so a matrix with more rows than
-            // columns throws here.
-            double[] p = new double[dim[0]];
-            for(byte i = 0; i < dim[0]; i++) p[i] = c[i, i];
+            double[] p = new double[Math.Min(dim[0], dim[1])];
+            for(byte i = 0; i < p.Length; i++) p[i] = c[i, i];
             return p;
         }
         /// <summary>

@@ -42,6 +42,8 @@ namespace WelleTo
                     return;
                 }
             } // for
+            // A descending x is taken in ascending order, which FindRange and the range tests assume.
+            if (tpin < 0) { x = x.Reverse().ToArray(); y = y.Take(l).Reverse().ToArray(); }
             //       INITIALIZATION  OF  COEFFICIENT  ARRAYS
 
             dimension = l;
@@ -168,8 +170,6 @@ namespace WelleTo
         /// </summary>
         private void FindRange()
         { // range between xb[ihi] and xb[ilo] into which x = xc falls (Numerical recipes)
-            // Assumes ascending xb; a descending x passes the monotonicity check, but FindRange
-            // and the range test do not handle it.
             if ((xc < xb[ilo]) || (xc >= xb[ihi]))
             {
                 ilo = 0; ihi = dimension - 1;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using WelleTo;
 using Xunit;
 
@@ -89,6 +90,12 @@ namespace DiffusivityTests
             Assert.Equal(Math.Sin(1.05), s.SplineFit(1.05f), 4);
             Assert.Equal(Math.Cos(1.05), s.FirstDerivative(1.05f), 3);
             Assert.Equal(-100f, s.SplineFit(2.5f));
+
+            // The same points in descending order give the same spline.
+            SplineSmooth d = new SplineSmooth();
+            d.Initialize(x.Reverse().ToArray(), y.Reverse().ToArray(), 0);
+            Assert.Equal(s.SplineFit(1.05f), d.SplineFit(1.05f), 5);
+            Assert.Equal(s.FirstDerivative(1.05f), d.FirstDerivative(1.05f), 4);
         }
 
         class ExpTransform : LaplaceBaseClass
@@ -131,6 +138,14 @@ namespace DiffusivityTests
             Assert.Equal(3, d.P[0, 0], 3);
             Assert.Equal(1.7, d.P[1, 0], 3);
             Assert.Equal(0.2, d.P[2, 0], 3);
+
+            // The offset starts on its upper bound and the data pull it past: every step is refused.
+            d = new Decay();
+            d.P[2, 0] = 1;
+            y = x.Select(v => (float)(3 * Math.Exp(-1.7 * v) + 2)).ToArray();
+            Task<bool> fit = Task.Run(() => MathLib.NLLS(x, y, 0, 99, 0, d));
+            Assert.True(fit.Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(fit.Result);
         }
 
         [Fact]
@@ -147,6 +162,12 @@ namespace DiffusivityTests
             float[] yp = xp.Select(t => t >= 0 && t <= 0.3 ? 1f : 0f).ToArray();
             float[] h = MathLib.FindHalfTimeMaxData2(xp, yp, x, y, 1000, 100);
             Assert.Equal(0.1388 * 1e-6 / 1e-5, h[0], 0.01 * 0.01388);
+
+            // A pulse ending at 12.5 ms: the half-rise crossing lies between the first two bins.
+            xp = Enumerable.Range(-20, 1400).Select(i => i * 0.01f).ToArray();
+            yp = xp.Select(t => t >= 0 && t <= 12.5 ? 1f : 0f).ToArray();
+            h = MathLib.FindHalfTimeMaxData2(xp, yp, x, y, 1000, 100);
+            Assert.Equal(0.1388 * 1e-6 / 1e-5, h[0], 0.05 * 0.01388);
         }
 
         [Fact]
