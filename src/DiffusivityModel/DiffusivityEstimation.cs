@@ -280,7 +280,7 @@ namespace DiffusivityModel {
 			bool kriterij3 = false;
 			bool pomocna;
 			double viz, vm2;
-			byte brojac1 = 0;
+			uint brojac1 = 0;
 			float ponudjeno;
 
 			// Bit is the last accepted parameter vector. BiBU keeps the starting guess for the
@@ -651,7 +651,7 @@ namespace DiffusivityModel {
 					n++;
 					k+= stepInd;
 				}
-				RESR[4] = SSEo;
+				RESR[4] = SSE;
 				TABR[4] = 1.0 - SSE / (NData - model.NumberModelParameters) / (SSE0 / (NData - 1));
 
 				i = 0;
@@ -725,7 +725,7 @@ namespace DiffusivityModel {
 			bool kriterij3 = false;
 			bool pomocna;
 			double viz, vm2;
-			byte brojac1 = 0;
+			uint brojac1 = 0;
 			float ponudjeno;
 
 			Bi.CopyTo(Bit);
@@ -1154,7 +1154,7 @@ namespace DiffusivityModel {
 			bool kriterij3 = false;
 			bool ovdeNeStoji, prihvaceno;
 			double viz, vm2;
-			byte brojac1 = 0;
+			uint brojac1 = 0;
 			float ponudjeno;
 
 			Bi.CopyTo(Bit);
@@ -1300,8 +1300,11 @@ namespace DiffusivityModel {
 					} while((!ovdeNeStoji || !prihvaceno) && vm < 9E+06);
 
 					vm = Math.Max(vm / viz, 1E-07);
-					Bio.CopyTo(Bit, 0);
-					SSE0 = SSE;
+					// Once the damping saturates without an accepted step, Bit stays as it was.
+					if(ovdeNeStoji && prihvaceno) {
+						Bio.CopyTo(Bit, 0);
+						SSE0 = SSE;
+					}
 
 					Fk_1 = 0;
 					fk = 0;
@@ -1492,7 +1495,8 @@ namespace DiffusivityModel {
 		}
 
 		/// <summary>
-		/// Variant with a ratio-based damping update and an unbounded inner retry loop.
+		/// Variant with a ratio-based damping update and an inner retry loop that runs until a step
+		/// is accepted or the damping saturates.
 		/// </summary>
 		public void LSEstimation3(float[] x, float[] y, float[] w, uint ns, uint ne, uint step, float std, INLSProcessable mod, uint mi = 100) {
 			if (ne > x.Length - 1 ||
@@ -1546,7 +1550,7 @@ namespace DiffusivityModel {
 			bool kriterij3 = false;
 			bool pomocna, prihvaceno;
 			double vm2;
-			byte brojac1 = 0;
+			uint brojac1 = 0;
 			float ponudjeno;
 
 			vm2 = 2.0;
@@ -1690,16 +1694,18 @@ namespace DiffusivityModel {
 								model.ResetModel();
 							}
 						}
-					} while(!pomocna || !prihvaceno);
+					} while((!pomocna || !prihvaceno) && vm < 9E+06);
 
-					// Damping update after an accepted step: vm is multiplied by max(1/3, 1 -
+					// Damping update after the inner loop: vm is multiplied by max(1/3, 1 -
 					// (2s-1)^3). For a ratio s = 1 the factor is 1/3. For s = 0.5 it is 1, so vm
 					// is unchanged. The rejection multiplier vm2 is reset to 2 so the next run of
 					// rejections starts with a gentle increase again.
 					vm*= Math.Max(0.333, 1.0 - Math.Pow(2 * s - 1, 3));
 					vm2 = 2.0;
-					Bio.CopyTo(Bit, 0);
-					SSE0 = SSE;
+					if(pomocna && prihvaceno) {
+						Bio.CopyTo(Bit, 0);
+						SSE0 = SSE;
+					}
 
 					Fk_1 = 0.0;
 					fk = 0.0;

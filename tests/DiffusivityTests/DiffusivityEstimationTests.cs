@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using DiffusivityModel;
 using Xunit;
 
@@ -25,7 +26,8 @@ namespace DiffusivityTests
             }
             public double[,] GetUnknownParametersArray() { return P; }
             public byte NumberModelParameters { get { return 3; } }
-            public void TransferStatistics(double[] p, double[] r, double[] rs) { }
+            public double[] Rss;
+            public void TransferStatistics(double[] p, double[] r, double[] rs) { Rss = rs; }
         }
 
         static readonly double[] Truth = { 2, 1.3, 0.1 };
@@ -67,6 +69,12 @@ namespace DiffusivityTests
                     Assert.InRange(Truth[i], e.EstParam[i, 0] - e.EstParam[i, 1], e.EstParam[i, 0] + e.EstParam[i, 1]);
                 }
             }
+
+            // The residual sum of the fitted samples goes to the model with the statistics.
+            Saturation s = new Saturation();
+            DiffusivityEstimation u = Run(0, s);
+            double sse = Enumerable.Range(0, 211).Sum(r => Math.Pow(Y[r] - u.FittedData[r, 1], 2));
+            Assert.Equal(sse, s.Rss[4], sse * 1e-3);
         }
 
         [Fact]
@@ -94,6 +102,13 @@ namespace DiffusivityTests
                 DiffusivityEstimation e = Run(v, m);
                 Assert.True(m.P[1, 0] < 1.0, "variant " + v + ": " + m.P[1, 0]);
                 if (e.EstimationOK) Assert.True(e.EstParam[1, 0] < 1.0, "variant " + v);
+
+                // Started on the bound, with an iteration limit past 255: no trial step stays
+                // inside, and the call still ends.
+                m = new Saturation(1.0);
+                m.P[1, 0] = 1.0;
+                Assert.True(Task.Run(() => Run(v, m, mi: 300)).Wait(TimeSpan.FromSeconds(30)), "variant " + v);
+                Assert.True(m.P[1, 0] <= 1.0, "variant " + v + ": " + m.P[1, 0]);
             }
         }
 
