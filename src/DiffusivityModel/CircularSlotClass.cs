@@ -509,7 +509,7 @@ namespace DiffusivityModel
             bool noaxiallosses = H0 < float.Epsilon && HL < float.Epsilon;
             bool noradiallosses = HR < float.Epsilon;
 
-            if (t < 0.0) return 0.0;
+            if (!OKModelStatus || t <= 0.0) return 0.0;
 
             double sum;
 

@@ -219,9 +219,9 @@ namespace DiffusivityModel
 
                 if (!ModelParam[1].IsConstant)
                 {
-                    dlossconstant = dfactor * Loss;
-                    // A zero loss gives dlossconstant = 0 and a division by zero in
-                    // DerLossDelWrapper.
+                    // At zero loss the step is an absolute dfactor, so DerLossDelWrapper never
+                    // divides by zero.
+                    dlossconstant = (Loss == 0) ? dfactor : dfactor * Loss;
                     c3.InitModel(Diff, Diff, FL * (Loss + dlossconstant), BL * (Loss + dlossconstant), SL * (Loss + dlossconstant) * R_L_);
                 }
             }
@@ -237,7 +237,7 @@ namespace DiffusivityModel
 
                 if (!ModelParam[1].IsConstant)
                 {
-                    dlossconstant = dfactor * Loss;
+                    dlossconstant = (Loss == 0) ? dfactor : dfactor * Loss;
                     c3.InitModel(DiffAx, Diff, FL * (Loss + dlossconstant), BL * (Loss + dlossconstant), SL * (Loss + dlossconstant) * R_L_);
                 }
             }

@@ -397,9 +397,9 @@ namespace DiffusivityModel
 
         public void ConfigSampleOffset(double dia, double ep, double ir, double ra1, double ra2)
         {
-            // Radii must be ordered as ir <= ra1 <= ra2. Otherwise the ring average divides by a
+            // Radii must be ordered as ir <= ra1 < ra2. Otherwise the ring average divides by a
             // non-positive area.
-            if ((dia <= 0) || (ep <= 0) || (ir <= 0) || (ra1 < ir) || (ra2 < ra1))
+            if ((dia <= 0) || (ep <= 0) || (ir <= 0) || (ra1 < ir) || (ra2 <= ra1))
             {
                 SampleConfigOK = false;
                 ModelConfigOK = false;
@@ -651,6 +651,7 @@ namespace DiffusivityModel
                 double inv_s = Math.Pow(orthoratio, 0.25);
                 R = buf_R / inv_s / inv_s;
             }
+            else R = buf_R;
 
             // Losses must be configured before pF is assigned, because ComputeCoeffPenetration
             // reads RAxial and H0 from this call.

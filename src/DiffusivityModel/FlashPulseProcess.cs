@@ -269,7 +269,7 @@ namespace DiffusivityModel
 					if (!ModelParam[2].IsConstant && ModelParam[2].Val < 0.1)
 						ModelParam[2].Val = 0.1;
 					if (!ModelParam[5].IsConstant && ModelParam[5].Val < 0.1)
-						ModelParam[5].Val = 0.001;
+						ModelParam[5].Val = 0.1;
 
 					// Compute de dimensionless temperature rise for a pulse of unitary energy
 					// It is equivalent to compute M for an ideal dirac pulse
@@ -514,7 +514,7 @@ namespace DiffusivityModel
 				buf = buf * ModelParam[0].Val;
 				buf2 = buf * (1.0 + dBufFactor);
 				dAlpha = lsq * (buf2 - buf);
-				if (PC != PulseCorrection.None && !ModelParam[0].IsConstant)
+				if (PC != PulseCorrection.None)
 				{
 					// Pulse times are scaled into dimensionless time at both buf and buf2, and the
 					// exponential pulse's rates A1, A2 and A3 (1/s) are divided instead. The

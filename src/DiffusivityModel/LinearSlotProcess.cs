@@ -57,6 +57,7 @@ namespace DiffusivityModel
                     return;
                 if (NUP == 0)                      // no parameters to adjust
                 {                                   // the simulation can go
+                    ProcessMethods = new EstProcessMethod(RiseDelWrapper);
                     SetupProcessOK = true;
                 }
                 else            // save the parameters to be adjusted and search

@@ -207,7 +207,7 @@ namespace DiffusivityModel
 
                 if (!this.ModelParam[1].IsConstant)
                 {
-                    this.dlossconstant = this.dfactor * lossconstant;
+                    this.dlossconstant = (lossconstant == 0) ? this.dfactor : this.dfactor * lossconstant;
                     this.c3.InitModel(diffusivity, this.FL * (lossconstant + dlossconstant), this.BL * (lossconstant + dlossconstant), this.SL * (lossconstant + dlossconstant));
                 }
                 this.SetupProcessOK = true;

@@ -435,11 +435,8 @@ namespace DiffusivityModel
                 // The check runs on the original diffusivity-scale values, before they are scaled
                 // to conductivities below.
                 if ((ModelParam[0].Val < 0) || (ModelParam[1].Val <= 0) || (ModelParam[2].Val <= 0) || (ModelParam[3].Val <= 0) || (ModelParam[4].Val <= 0)) return;
-                if (NUP == 0)
-                {
-                    SetupProcessOK = true;
-                }
-                else
+                // With every parameter constant the setup below still runs, so the model can be
+                // evaluated.
                 {
                     // NMP is the count reported to the fitter. When heat loss is unknown and both
                     // faces lose heat, it counts as two parameters. When neither face does, NMP is

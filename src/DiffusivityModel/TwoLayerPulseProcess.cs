@@ -456,11 +456,6 @@ namespace DiffusivityModel
 			{
 				return;
 			}
-			if (NUP == 0)
-			{
-				SetupProcessOK = true;
-				return;
-			}
 			NMP = NUP;
 			if (!ModelParam[0].IsConstant)
 			{

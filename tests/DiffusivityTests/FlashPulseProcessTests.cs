@@ -83,6 +83,10 @@ namespace DiffusivityTests
             Assert.True(est.EstimationOK);
             Assert.Equal(D, m.GetDiffusivity[0], D * 0.01);
             Assert.Equal(4 * D, m.GetDiffusivityIP[0], D * 0.04);
+
+            // A ring of zero area is refused.
+            m.ConfigSampleOffset(0.0127, L, 0.0992, 0.4724, 0.4724);
+            Assert.False(m.SampleConfigOK);
         }
 
         [Fact]
@@ -107,6 +111,12 @@ namespace DiffusivityTests
                 }
                 foreach (double t in new[] { 0.02, 0.05, 0.1, 0.3 })
                     Assert.Equal(m[1].ProcessControlOutput(t), m[0].ProcessControlOutput(t), 1e-6);
+
+                // Back at ratio 1 after another ratio, the curve is the one it was.
+                double before = m[1].ProcessControlOutput(0.05);
+                m[1].SetupModel(Biot, Biot, 0, 0, 4);
+                m[1].SetupModel(Biot, Biot, 0, 0, 1);
+                Assert.Equal(before, m[1].ProcessControlOutput(0.05), 12);
             }
         }
 
@@ -125,6 +135,19 @@ namespace DiffusivityTests
             Pulse(x => x >= 0 && x <= 2 ? 1 : 0, out xp, out yp);
             FlashPulseProcess m = Fit(t => Series.Rear(t, D, L, Biot, s => 1, 0.002), xp, yp, PulseCorrection.Numerical);
             Assert.Equal(D, m.GetDiffusivity[0], D * 0.01);
+            // The pulse correction also holds with the diffusivity held.
+            FlashPulseProcess[] h = new FlashPulseProcess[2];
+            for (int k = 0; k < 2; k++)
+            {
+                h[k] = new FlashPulseProcess(10);
+                h[k].ConfigSampleAvg(0.0127, L, 1, 1);
+                ParameterInfo[] p = Start();
+                p[0].IsConstant = k == 1;
+                h[k].ConfigProcess(HeatLosses.Front | HeatLosses.Back, p);
+                h[k].ConfigPulseCorrection(xp, yp, PulseCorrection.Numerical);
+                h[k].ResetModel();
+            }
+            Assert.Equal(h[0].ProcessControlOutput(0.003), h[1].ProcessControlOutput(0.003), 12);
 
             // Triangle peaking at 0.5 ms and ending at 0.9 ms (1.8 times the rise, as the model takes it).
             Func<double, double> tri = s => s <= 0.5 ? s / 0.5 : Math.Max(0, (0.9 - s) / 0.4);

@@ -71,6 +71,12 @@ namespace DiffusivityTests
             ParameterInfo[] s = Start(1);
             p.ConfigProcess(0, s, (float)(L * L / (6 * D)));
             Assert.Equal(D, s[1].Val, D * 1e-3);
+
+            // With every parameter constant the process gives the same curve.
+            p.ConfigProcess(0, Start(-1));
+            p.ResetModel();
+            double[] o = new double[1];
+            AssertParker(t => { p.ProcessData(t, o); return o[0]; });
         }
 
         [Fact]

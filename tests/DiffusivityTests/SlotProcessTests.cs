@@ -100,6 +100,13 @@ namespace DiffusivityTests
             p.ConfigProcess(HeatLosses.Front | HeatLosses.Back, Start(true, 0.2));
             float[] t = Enumerable.Range(1, 200).Select(i => i * 0.05f).ToArray();
             Assert.Equal(D, Fit(p, t, x => G * Series.Rear(x, D, 1, 0.05) * Strips(x, 20, 5, 2)), D * 0.01);
+
+            // A loss left free from zero has a finite derivative; a loss lowers the rise.
+            p.ConfigProcess(HeatLosses.Front | HeatLosses.Back, Start(true, 0));
+            p.ResetModel();
+            double[] o = new double[4];
+            p.ProcessData(5, o);
+            Assert.True(o[2] < 0, o[2].ToString());
         }
     
         // Disc of radius R and thickness L with insulated faces (Parker series): the rise averaged
@@ -150,6 +157,15 @@ namespace DiffusivityTests
             // curve by reciprocity, 1/16 of it (the area ratio), which the fitted gain takes.
             Assert.Equal(D, Fit(Circular(10, 2), Tc, x => Disc(x, 10, 1, 5, 3, 1)), D * 0.01);
             Assert.Equal(D, Fit(Circular(2, 10), Tc, x => Disc(x, 10, 1, 5, 3, 1)), D * 0.01);
+
+            // A loss left free from zero has a finite derivative; a loss lowers the rise.
+            CircularSlotProcess p = new CircularSlotProcess(30);
+            p.ConfigSample(20, 1, 10, 6, 2);
+            p.ConfigProcess(HeatLosses.Front | HeatLosses.Back, Start(true, 0));
+            p.ResetModel();
+            double[] o = new double[4];
+            p.ProcessData(10, o);
+            Assert.True(o[2] < 0, o[2].ToString());
         }
 
         [Fact]
@@ -163,6 +179,12 @@ namespace DiffusivityTests
             float[] t = new[] { 0f }.Concat(Tc).ToArray();
             Func<double, double> y = x => Enumerable.Range(0, 101).Sum(i => (i == 0 || i == 100 ? 0.5 : 1) * Disc(x - i * 0.005, 10, 1, 5, 3, 1)) / 100;
             Assert.Equal(D, Fit(p, t, y), D * 0.01);
+
+            // Before the model is set up the corrected curve is zero, as the uncorrected one is.
+            CircularSlotClass c = new CircularSlotClass(30);
+            c.ConfigSample(20, 1, 10, 6, 2);
+            c.SetPulseCorrection(PulseCorrection.Numerical, 0.5);
+            Assert.Equal(0, c.Eval(1));
         }
 
         [Fact]
