@@ -96,21 +96,25 @@ namespace DiffusivityTests
             foreach (Action<FlashPulseProcess, double> config in new Action<FlashPulseProcess, double>[] {
                 (m, dia) => m.ConfigSampleAvg(dia, L, 0.25, 0.5), (m, dia) => m.ConfigSampleOffset(dia, L, 0.0992, 0.4724) })
             {
-                FlashPulseProcess[] m = new FlashPulseProcess[2];
-                for (int k = 0; k < 2; k++)
+                // m[2] has the ratio 4 free, m[3] the Biot number (a free parameter scales the maximum).
+                FlashPulseProcess[] m = new FlashPulseProcess[4];
+                for (int k = 0; k < 4; k++)
                 {
                     m[k] = new FlashPulseProcess(10);
-                    config(m[k], k == 0 ? 0.0127 : 0.0127 / 2);
+                    config(m[k], k == 1 ? 0.0127 / 2 : 0.0127);
                     ParameterInfo[] p = Start();
                     p[0] = new ParameterInfo { IsConstant = true, Val = D };
-                    p[1] = new ParameterInfo { IsConstant = true, Val = Biot };
+                    p[1] = new ParameterInfo { IsConstant = k != 3, Val = Biot, Min = 1e-5, Max = 2 };
                     p[3].IsConstant = true;
-                    p[6].Val = k == 0 ? 4 : 1;
+                    p[6] = new ParameterInfo { IsConstant = k != 2, Val = k == 1 ? 1 : 4, Min = 0.1, Max = 100 };
                     m[k].ConfigProcess(HeatLosses.Front | HeatLosses.Back, p);
                     m[k].ResetModel();
                 }
                 foreach (double t in new[] { 0.02, 0.05, 0.1, 0.3 })
+                {
                     Assert.Equal(m[1].ProcessControlOutput(t), m[0].ProcessControlOutput(t), 1e-6);
+                    Assert.Equal(m[3].ProcessControlOutput(t), m[2].ProcessControlOutput(t), 1e-6);
+                }
 
                 // Back at ratio 1 after another ratio, the curve is the one it was.
                 double before = m[1].ProcessControlOutput(0.05);

@@ -50,9 +50,13 @@ namespace DiffusivityTests
             Fit(p);
             Assert.Equal(D, p.GetDiffusivityLayer1[0], D * 0.01);
 
-            // The slab's mean time L²/(6D) as a2 gives the start value D.
+            // The slab's mean time L²/(6D) as a2 gives the start value D, for either layer.
             p.ConfigProcess(0, s, (float)(L * L / (6 * D)));
             Assert.Equal(D, s[1].Val, D * 1e-3);
+            s = Start(3);
+            s[2].Val = 0;
+            p.ConfigProcess(0, s, (float)(L * L / (6 * D)));
+            Assert.Equal(D, s[3].Val, D * 1e-3);
         }
 
         [Fact]
