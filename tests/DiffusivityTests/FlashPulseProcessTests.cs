@@ -53,6 +53,14 @@ namespace DiffusivityTests
             FlashPulseProcess m = Fit(t => t < 0 ? 0.016 : 0.8 * (Series.Rear(t, D, L, Biot) + 0.02), offsetFree: true);
             Assert.Equal(D, m.GetDiffusivity[0], D * 0.01);
             Assert.Equal(Biot, m.GetBiot[0], 0.005);
+
+            // The output is linear in the maximum (unknown 2), offset included: the derivative is exact.
+            double[] d = new double[5];
+            m.ProcessData(0.01, d);
+            double y = m.ProcessControlOutput(0.01), max = m.GetUnknownParametersArray()[2, 0];
+            m.GetUnknownParametersArray()[2, 0] = 2 * max;
+            m.ResetModel();
+            Assert.Equal(m.ProcessControlOutput(0.01) - y, d[3] * max, 1e-9);
         }
 
         [Fact]
